@@ -82,7 +82,7 @@ namespace NTAgent.Shared
                     {
                         // The download runs on a worker thread because HttpWebRequest.GetResponse
                         // blocks; the 8-second timeouts bound how long the refresh lock is held.
-                        return DownloadString(EndpointUrl);
+                        return DownloadString(Environment.GetEnvironmentVariable("NTAGENT_MANAGED_PROCESSES_URL") ?? EndpointUrl);
                     });
                 }
                 catch (Exception ex)
