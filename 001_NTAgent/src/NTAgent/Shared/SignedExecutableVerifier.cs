@@ -36,10 +36,11 @@ namespace NTAgent.Shared
                 }
                 using (X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)))
                 {
-                    // This is a substring match on the subject, so any CN or O value that contains
-                    // the publisher text also passes.
-                    if (cert.Subject.IndexOf("CN=" + RequiredPublisher, StringComparison.OrdinalIgnoreCase) < 0
-                        && cert.Subject.IndexOf("O=" + RequiredPublisher, StringComparison.OrdinalIgnoreCase) < 0)
+                    // Each subject part is compared whole, so a CN or O value that only contains
+                    // the publisher text inside a longer name does not pass.
+                    string[] parts = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (!Array.Exists(parts, part => part.Trim().Equals("CN=" + RequiredPublisher, StringComparison.OrdinalIgnoreCase)
+                        || part.Trim().Equals("O=" + RequiredPublisher, StringComparison.OrdinalIgnoreCase)))
                     {
                         reason = "publisher_mismatch";
                         return false;
