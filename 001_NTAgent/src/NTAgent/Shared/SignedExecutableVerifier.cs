@@ -94,8 +94,8 @@ namespace NTAgent.Shared
         {
             path = "";
             const uint ProcessQueryLimitedInformation = 0x00001000;
-            IntPtr process = OpenProcess(ProcessQueryLimitedInformation, false, processId);
-            if (process != IntPtr.Zero)
+            IntPtr processHandle = OpenProcess(ProcessQueryLimitedInformation, false, processId);
+            if (processHandle != IntPtr.Zero)
             {
                 try
                 {
@@ -103,7 +103,7 @@ namespace NTAgent.Shared
                     // success, capacity is overwritten with the number of characters written.
                     int capacity = 32768;
                     StringBuilder builder = new StringBuilder(capacity);
-                    if (QueryFullProcessImageName(process, 0, builder, ref capacity) && capacity > 0)
+                    if (QueryFullProcessImageName(processHandle, 0, builder, ref capacity) && capacity > 0)
                     {
                         path = builder.ToString();
                         return !string.IsNullOrWhiteSpace(path);
@@ -113,14 +113,14 @@ namespace NTAgent.Shared
                 {
                     // The handle is closed even when the query fails. The fallback below runs only
                     // if OpenProcess returned no handle or the query failed.
-                    CloseHandle(process);
+                    CloseHandle(processHandle);
                 }
             }
             try
             {
-                using (Process process2 = Process.GetProcessById(processId))
+                using (Process process = Process.GetProcessById(processId))
                 {
-                    path = process2.MainModule.FileName;
+                    path = process.MainModule.FileName;
                     return !string.IsNullOrWhiteSpace(path);
                 }
             }
